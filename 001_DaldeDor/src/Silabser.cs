@@ -27,9 +27,10 @@ namespace DaldeDor
             //打开的注册表项句柄
             int hKey = -1;
             uint HKEY_LOCAL_MACHINE = 0x80000002;
-            int regRst = RegOpenKey(HKEY_LOCAL_MACHINE, "Hardware\\DEVICEMAP\\SERIALCOMM", ref hKey);
+            int regRst = -1;
             try
             {
+                regRst = RegOpenKey(HKEY_LOCAL_MACHINE, "Hardware\\DEVICEMAP\\SERIALCOMM", ref hKey);
                 if (regRst == 0)
                 {
                     //循环枚举SERIALCOMM下的值内容，并将其中包含“COM”字符串的值添加到list中。

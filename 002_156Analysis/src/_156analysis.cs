@@ -22,6 +22,7 @@ namespace _156Analysis
             timer = new System.Timers.Timer();
             timer.Interval = 200; //修改此处值
             timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
+            timer.Start();
         }
 
         void timer_Elapsed(object sender, ElapsedEventArgs e)
@@ -81,6 +82,8 @@ namespace _156Analysis
                                 Send_156data(_156data);
                             }
                         }
+                        // The next packet in the buffer is cut by its own count byte.
+                        if (buffer.Count > 0) n = buffer[0];
                     }
                 }
                 else

@@ -32,7 +32,7 @@ namespace ZenneZa
             List<String> portNames = new List<String>();
             uint HKEY_LOCAL_MACHINE = 0x80000002;
             int hSerialKey = -1;
-            Int32 ret = 0;
+            Int32 ret = -1;
             try {
                 ret = Comstatic.RegOpenKey(HKEY_LOCAL_MACHINE, "Hardware\\DEVICEMAP\\SERIALCOMM", ref hSerialKey);
                 if(ret == 0) {

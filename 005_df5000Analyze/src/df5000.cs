@@ -13,6 +13,10 @@ namespace df5000Analyze
         //设置中英文
         public void setLanguage(string language)
         {
+            // Chinese (a language name starting "zh") gets the Chinese mode labels.
+            bool chinese = language != null && language.StartsWith("zh");
+            datamode = chinese ? "铁" : "Iron";
+            nodatamode = chinese ? "非铁" : "Non-Iron";
         }
 
         //解析数据

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO.Ports;
-using Utils;
 using System.Timers;
 using System.Windows.Forms;
 using MyHID;
@@ -22,7 +21,7 @@ namespace DF_5000
     class ReadAndSendComData
     {
         private SerialPort comm;
-        private df5000Analyze.df5000 andata;
+        private df5000Analyze.MeterProtocol andata;
         private System.Timers.Timer timer;
         private List<byte> buffer = new List<byte>(4096); //默认分配1页内存
         private byte[] binary_data_1 = null;
@@ -73,7 +72,7 @@ namespace DF_5000
             {
                 Devtype = DevType.Silabser;
             }
-            andata = new df5000Analyze.df5000();
+            andata = new df5000Analyze.MeterProtocol();
             _156data = new _156Analysis._156analysis();
             comm = new SerialPort();
             comm.WriteTimeout = 2000;
@@ -340,8 +339,8 @@ namespace DF_5000
                         break;
                     }
 
-                    // Each complete frame overwrites binary_data_1, so when one call completes
-                    // several frames only the last is decoded.
+                    // Each complete frame is decoded as soon as it is cut from the buffer, so
+                    // several frames completed in one call each give their readings.
                     binary_data_1 = new byte[packageLen];
                     buffer.CopyTo(0, binary_data_1, 0, packageLen);
                    
@@ -349,6 +348,33 @@ namespace DF_5000
 
                     //边接收边处理数据  
                     buffer.RemoveRange(0, packageLen);
+                    if (isData)
+                    {
+                        var data = "";
+                        foreach (var b in binary_data_1)
+                            data += b.ToString("X2") + " ";
+                        System.Console.WriteLine(data);
+
+                        string result = "";
+                        List<MeterReading> listOutAnalyzeData = andata.listdata(ref result, binary_data_1);
+                        // A "read1" result means the reading arrived, so the no-data timeout is stopped.
+                        if (result == "read1")
+                        {
+                            if (timer.Enabled)// 对计时器是否在计时 加一个判断. 
+                            {
+                                timer.Enabled = false;
+
+                            }
+                    
+                        }
+
+                        if (listOutAnalyzeData.Count > 0)
+                        {
+                            // Byte 6 of the frame is passed on as the datamode.
+                            readinvoke(listOutAnalyzeData, binary_data_1[6], result);
+                        }
+
+                    }
                 }
                 //这里是核对起始字节是否准确，不是则继续核对，是则等待搜完一个整包再处理
                 else
@@ -357,33 +383,6 @@ namespace DF_5000
                 }
             }
 
-            if (isData)
-            {
-                var data = "";
-                foreach (var b in binary_data_1)
-                    data += b.ToString("X2") + " ";
-                System.Console.WriteLine(data);
-
-                string result = "";
-                List<df5000boj> listOutAnalyzeData = andata.listdata(ref result, binary_data_1);
-                // A "read1" result means the reading arrived, so the no-data timeout is stopped.
-                if (result == "read1")
-                {
-                    if (timer.Enabled)// 对计时器是否在计时 加一个判断. 
-                    {
-                        timer.Enabled = false;
-
-                    }
-                    
-                }
-
-                if (listOutAnalyzeData.Count > 0)
-                {
-                    // Byte 6 of the frame is passed on as the datamode.
-                    readinvoke(listOutAnalyzeData, binary_data_1[6], result);
-                }
-
-            }
             builder.Remove(0, builder.Length);
         }
         /// <summary>
@@ -410,7 +409,7 @@ namespace DF_5000
         /// as a form. From other threads they are posted with BeginInvoke, so the caller does not
         /// wait.
         /// </summary>
-        private void readinvoke(List<df5000boj> listOutAnalyzeData, int byte6, string errmessage)
+        private void readinvoke(List<MeterReading> listOutAnalyzeData, int byte6, string errmessage)
         {
             if (DataChanged.Target is ISynchronizeInvoke)//跨线程控制问题
             {

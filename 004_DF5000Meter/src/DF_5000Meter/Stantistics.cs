@@ -67,7 +67,7 @@ namespace DF_5000Meter
 
         private Double noironAvg;
 
-        public StatisticsObj inputarrdata(List<df5000boj> dtobj)
+        public StatisticsObj inputarrdata(List<MeterReading> dtobj)
         {
             // The ±100000 starting values only work for readings within that range; any real
             // reading replaces them, so a set with no readings keeps them.
@@ -96,7 +96,7 @@ namespace DF_5000Meter
             allcount = dtobj.Count;
             for (int i = 0; i < allcount; i++)
             {
-                df5000boj data = dtobj[i];
+                MeterReading data = dtobj[i];
                 if (data != null)
                 {
                     // Any "-" in the text skips the reading, so negative values count toward
@@ -109,7 +109,7 @@ namespace DF_5000Meter
                     Double nowdata = double.Parse(data.dataStr);
                     // Millimetre readings are scaled to micrometres so all sums agree, e.g.
                     // "0.125" mm becomes 125; other units are not converted.
-                    if (data.unit == "mm") nowdata *= 1000;
+                    if (data.Unit == "mm") nowdata *= 1000;
                     allSum += nowdata;
 
                     if (nowdata > maxnum)
@@ -127,7 +127,7 @@ namespace DF_5000Meter
 
                     // Both the Chinese and English labels mean ferrous; any other mode, including
                     // null, counts as non-ferrous.
-                    if (data.mode == "铁"||data.mode=="Iron")
+                    if (data.MeasurementMode == "铁"||data.MeasurementMode=="Iron")
                     {
                         ironCount++;
                         ironSum += nowdata;
@@ -158,9 +158,9 @@ namespace DF_5000Meter
                 }
             }
 
-            // Average rounded to two decimals by text round-trip, e.g. 1000 / 3 = 333.333… becomes
-            // 333.33; allcount 0 gives NaN, which may not parse back.
-            dataaAvg = double.Parse((allSum / allcount).ToString("F2"));
+            // Average of the readings summed, rounded to two decimals by text round-trip, e.g.
+            // 1000 / 3 = 333.333… becomes 333.33; none summed gives NaN, which may not parse back.
+            dataaAvg = double.Parse((allSum / (ironCount + noironCount)).ToString("F2"));
             // ironCount or noironCount of 0 gives 0/0 = NaN, and that result then goes back
             // through double.Parse.
             ironAvg = double.Parse((ironSum / ironCount).ToString("F2"));
