@@ -14,7 +14,7 @@ namespace df5000Analyze
         public void setLanguage(string language)
         {
             // Chinese (a language name starting "zh") gets the Chinese mode labels.
-            bool chinese = language != null && language.StartsWith("zh");
+            bool chinese = language.StartsWith("zh");
             datamode = chinese ? "铁" : "Iron";
             nodatamode = chinese ? "非铁" : "Non-Iron";
         }
