@@ -29,63 +29,58 @@ namespace Tests
             return link;
         }
 
-        private ReadAndSendComData SerialLink()
+        /// <summary>Runs the job over plain serial, as the window connects it, with the gauge plugged in.</summary>
+        private void OverSerial(Action<ReadAndSendComData> job)
         {
-            ReadAndSendComData link = Link();
-            Assert.Equal(ReadAndSendComData.DevType.Serial, link.DeviceType);
-            link.comprontname = "/dev/ttyUSB3";
-            link.commFlag = true;
-            Assert.True(link.commFlag);
-            return link;
+            Device.Run("plug gauge 3");
+            try
+            {
+                ReadAndSendComData link = Link();
+                Assert.Equal(ReadAndSendComData.DevType.Serial, link.DeviceType);
+                link.comprontname = "/dev/ttyUSB3";
+                link.commFlag = true;
+                Assert.True(link.commFlag);
+                job(link);
+                link.commFlag = false;
+            }
+            finally { Device.Run("unplug 3"); }
         }
 
         [Fact]
         public void SerialReadOfGroupsGivesEveryReading()
         {
-            Device.Run("plug gauge 3");
-            try
+            OverSerial(link =>
             {
-                ReadAndSendComData link = SerialLink();
                 Assert.Equal("", link.sendmessage(MeterProtocol.getDataloggerByte("02003858", 0, 1, 3), true));
                 Assert.True(sink.WaitFor(() => sink.Infos.Contains("read1")));
                 // The gauge writes the three group frames and the end frame back to back.
                 Assert.Equal(new[] { "31.0", "203", "1.21", "32.0", "207", "1.22", "33.0", "211", "1.23", "----" }, sink.Readings.Select(r => r.dataStr));
                 Assert.Equal(new[] { 1, 1, 1, 2, 2, 2, 3, 3, 3, 3 }, sink.Readings.Select(r => r.datagroup));
-                link.commFlag = false;
-            }
-            finally { Device.Run("unplug 3"); }
+            });
         }
 
         [Fact]
         public void ModeCommandGivesAddressThenLiveReadings()
         {
-            Device.Run("plug gauge 3");
-            try
+            OverSerial(link =>
             {
-                ReadAndSendComData link = SerialLink();
                 link.sendmessage("AA057F012E");
                 Assert.True(sink.WaitFor(() => sink.Readings.Count == 3));
                 Assert.Equal("02 00 38 58", sink.Infos.First());
                 Assert.Equal(new[] { "203", "32.0", "211" }, sink.Readings.Select(r => r.dataStr));
-                link.commFlag = false;
-            }
-            finally { Device.Run("unplug 3"); }
+            });
         }
 
         [Fact]
         public void AWrongAddressTimesOut()
         {
-            Device.Run("plug gauge 3");
-            try
+            OverSerial(link =>
             {
-                ReadAndSendComData link = SerialLink();
                 link.sendmessage(MeterProtocol.getDataloggerByte("02003859", 0, 1, 3), true);
                 Thread.Sleep(15000);
                 Assert.Empty(sink.Infos);
                 Assert.True(sink.WaitFor(() => sink.Infos.Contains("err"), 12));
-                link.commFlag = false;
-            }
-            finally { Device.Run("unplug 3"); }
+            });
         }
 
         [Fact]

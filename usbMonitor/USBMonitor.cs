@@ -25,26 +25,23 @@ namespace usbMonitor
             {
                 ManagementScope scope = new ManagementScope("root\\CIMV2");
                 scope.Options.EnablePrivileges = true;
-                if (usbInsertHandler != null)
-                {
-                    WqlEventQuery insertQuery = new WqlEventQuery("__InstanceCreationEvent", withinInterval, "TargetInstance ISA 'Win32_USBControllerDevice'");
-                    insertWatcher = new ManagementEventWatcher(scope, insertQuery);
-                    insertWatcher.EventArrived += usbInsertHandler;
-                    insertWatcher.Start();
-                }
-                if (usbRemoveHandler != null)
-                {
-                    WqlEventQuery removeQuery = new WqlEventQuery("__InstanceDeletionEvent", withinInterval, "TargetInstance ISA 'Win32_USBControllerDevice'");
-                    removeWatcher = new ManagementEventWatcher(scope, removeQuery);
-                    removeWatcher.EventArrived += usbRemoveHandler;
-                    removeWatcher.Start();
-                }
+                if (usbInsertHandler != null) insertWatcher = Watch(scope, "__InstanceCreationEvent", withinInterval, usbInsertHandler);
+                if (usbRemoveHandler != null) removeWatcher = Watch(scope, "__InstanceDeletionEvent", withinInterval, usbRemoveHandler);
                 return true;
             }
             catch (Exception)
             {
                 return false;
             }
+        }
+
+        private static ManagementEventWatcher Watch(ManagementScope scope, string eventClass, TimeSpan withinInterval, EventArrivedEventHandler handler)
+        {
+            WqlEventQuery query = new WqlEventQuery(eventClass, withinInterval, "TargetInstance ISA 'Win32_USBControllerDevice'");
+            ManagementEventWatcher watcher = new ManagementEventWatcher(scope, query);
+            watcher.EventArrived += handler;
+            watcher.Start();
+            return watcher;
         }
 
         /// <summary>

@@ -188,16 +188,20 @@ namespace DF_5000Meter
 
         private void ReadClick(object sender, EventArgs e)
         {
-            readings.Clear();
-            readingList.Items.Clear();
+            ClearReadings();
             SendAndShow(MeterProtocol.getDataloggerByte(addressBox.Text, addressTypeBox.SelectedIndex, (int)firstGroup.Value, (int)lastGroup.Value), true);
         }
 
         private void GetAddressClick(object sender, EventArgs e)
         {
+            ClearReadings();
+            SendAndShow(MeterProtocol.GetMeterAddress(), false);
+        }
+
+        private void ClearReadings()
+        {
             readings.Clear();
             readingList.Items.Clear();
-            SendAndShow(MeterProtocol.GetMeterAddress(), false);
         }
 
         private void StopClick(object sender, EventArgs e)
@@ -232,8 +236,7 @@ namespace DF_5000Meter
             else if (info == "read1")
             {
                 StatisticsObj s = statistics.inputarrdata(readings);
-                statisticsBox.Text = string.Format("Count {0}  Max {1} (#{2})  Min {3} (#{4})  Avg {5}\r\nIron {6}, avg {7}   Non-Iron {8}, avg {9}",
-                    s.AllCount, s.AllMaxNum, s.AllMaxNumIndex, s.AllMinNum, s.AllMinNumIndex, s.AllAvg, s.IronCount, s.IronAvg, s.NoIronCount, s.NoIronAvg);
+                statisticsBox.Text = Overall(s) + string.Format("\r\nIron {0}, avg {1}   Non-Iron {2}, avg {3}", s.IronCount, s.IronAvg, s.NoIronCount, s.NoIronAvg);
                 statusLabel.Text = WinFormStrings.ALLGroup;
             }
         }
@@ -265,7 +268,12 @@ namespace DF_5000Meter
         {
             packetList.Items.Add(string.Format("{0} values, limits {1}/{2}: {3}", packet.DataNumber, packet.HighLimit, packet.LowLimit, string.Join(" ", packet.Data)));
             StatisticsObj s = statistics.inputarrdata(packet.Data);
-            statisticsBox.Text = string.Format("Count {0}  Max {1} (#{2})  Min {3} (#{4})  Avg {5}", s.AllCount, s.AllMaxNum, s.AllMaxNumIndex, s.AllMinNum, s.AllMinNumIndex, s.AllAvg);
+            statisticsBox.Text = Overall(s);
+        }
+
+        private static string Overall(StatisticsObj s)
+        {
+            return string.Format("Count {0}  Max {1} (#{2})  Min {3} (#{4})  Avg {5}", s.AllCount, s.AllMaxNum, s.AllMaxNumIndex, s.AllMinNum, s.AllMinNumIndex, s.AllAvg);
         }
 
         private void SilabserStatusChanged(Silabser.DeviceStatus status)
