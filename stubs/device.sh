@@ -21,8 +21,10 @@ plug)
   echo $! > "$reg/ttyUSB$n.pid"
   for _ in $(seq 50); do [ -e /dev/ttyUSB$n ] && break; sleep 0.1; done
   key="$enum/usb/$id/$(printf %04d "$n")"
-  mkdir -p "$key/device parameters"
-  printf '<values>\n<value name="PortName"\ntype="string">/dev/ttyUSB%s</value>\n</values>' "$n" > "$key/device parameters/values.xml"
+  # Built outside the Enum tree and moved in whole: Mono keeps the values a key had when first opened.
+  mkdir -p "$reg/ttyUSB$n.new/device parameters" "$(dirname "$key")"
+  printf '<values>\n<value name="PortName"\ntype="string">/dev/ttyUSB%s</value>\n</values>' "$n" > "$reg/ttyUSB$n.new/device parameters/values.xml"
+  mv -T "$reg/ttyUSB$n.new" "$key"
   ln -sfn usb "$enum/USB"
   echo "$key" > "$reg/ttyUSB$n.key"
   ;;

@@ -28,5 +28,28 @@ namespace Tests
                 form.Close();
             }
         }
+
+        [Fact]
+        public void AcquireAgainPrefersBleOverSilabserAsTheStartDoes()
+        {
+            Device.Run("plug 156 1");
+            Device.Run("plug ble 2");
+            try
+            {
+                using (MainForm form = new MainForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    ((Button)All(form).First(c => c.Text == WinFormStrings.Again)).PerformClick();
+                    Assert.Contains("Ble: " + WinFormStrings.Lable36_BLE, All(form).Select(c => c.Text));
+                    form.Close();
+                }
+            }
+            finally
+            {
+                Device.Run("unplug 1");
+                Device.Run("unplug 2");
+            }
+        }
     }
 }

@@ -145,8 +145,8 @@ namespace DF_5000Meter
 
         private void Rescan(object sender, EventArgs e)
         {
-            comData.InitBlePort();
             comData.InitSilabserPort();
+            comData.InitBlePort();
             comData.LoadHID(0x5750, 0x483);
             ShowLink();
         }
