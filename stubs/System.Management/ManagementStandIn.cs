@@ -87,14 +87,16 @@ namespace System.Management
             {
                 try
                 {
-                    using (RegistryKey usb = Registry.LocalMachine.OpenSubKey(UsbKey))
+                    // Not closed: Mono's registry closes a key for every open key of the same name,
+                    // and the links keep theirs open.
+                    RegistryKey usb = Registry.LocalMachine.OpenSubKey(UsbKey);
+                    if (usb == null) return ids;
+                    foreach (string device in usb.GetSubKeyNames())
                     {
-                        if (usb == null) return ids;
-                        foreach (string device in usb.GetSubKeyNames())
-                            using (RegistryKey deviceKey = usb.OpenSubKey(device))
-                                if (deviceKey != null)
-                                    foreach (string instance in deviceKey.GetSubKeyNames())
-                                        ids.Add(("USB\\" + device + "\\" + instance).ToUpperInvariant());
+                        RegistryKey deviceKey = usb.OpenSubKey(device);
+                        if (deviceKey != null)
+                            foreach (string instance in deviceKey.GetSubKeyNames())
+                                ids.Add(("USB\\" + device + "\\" + instance).ToUpperInvariant());
                     }
                 }
                 catch (Exception) { return null; } // a key went while it was read
