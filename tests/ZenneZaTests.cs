@@ -1,8 +1,13 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using DaldeDor;
+using SerialEventsStandIn;
 using ZenneZa;
 using Xunit;
 
@@ -18,8 +23,7 @@ namespace Tests
         [Fact]
         public void BaseObjcsParsesDongleEvents()
         {
-            byte[] name = Encoding.ASCII.GetBytes("Gauge-1");
-            BlueToothBaseObjcs found = new BlueToothBaseObjcs(Event(0x060D, new byte[] { 0x04, 0x00, 0x01, 0x00, 0x00, 0x10, 0x1A, 0x0C, 0xC5, 9, 8, 0x09 }.Concat(name).ToArray()));
+            BlueToothBaseObjcs found = new BlueToothBaseObjcs(Found("Gauge-1"));
             Assert.Equal(BlueCmdCode.DeviceInformation, found.Event);
             Assert.Equal("Gauge-1", found.DevName);
             Assert.Equal("0C:1A:10:00:00:01", found.DevAddress);
@@ -45,6 +49,48 @@ namespace Tests
             Assert.Equal(new byte[] { 0x01, 0x09, 0xFE, 0x09, 0, 0, 0, 0x01, 0x00, 0x00, 0x10, 0x1A, 0x0C }, BlueToothCMD.Connect("0C:1A:10:00:00:01"));
             Assert.Null(BlueToothCMD.Connect(""));
             Assert.Equal(new byte[] { 0x01, 0x92, 0xFD, 0x06, 0x00, 0x00, 0x12, 0x00, 0xAA, 0x05 }, BlueToothCMD.SendBytes(new byte[] { 0xAA, 0x05 }, 0x12));
+            // Connection handle 0, then the write handle low byte first.
+            Assert.Equal(new byte[] { 0x01, 0x92, 0xFD, 0x05, 0x00, 0x00, 0x15, 0x01, 0xAA }, BlueToothCMD.SendBytes(new byte[] { 0xAA }, 0x115));
+        }
+
+        private static byte[] Found(string name)
+        {
+            return Event(0x060D, new byte[] { 0x04, 0x00, 0x01, 0x00, 0x00, 0x10, 0x1A, 0x0C, 0xC5, 9, 8, 0x09 }.Concat(Encoding.ASCII.GetBytes(name)).ToArray());
+        }
+
+        [Fact]
+        public void EventsSplitOrJoinedInReadsReachPlainHandlers()
+        {
+            // Links left by an earlier run may point at another pseudo-terminal by now.
+            File.Delete("/tmp/ble-host");
+            File.Delete("/tmp/ble-dongle");
+            Process socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=/tmp/ble-host,raw,echo=0 PTY,link=/tmp/ble-dongle,raw,echo=0") { UseShellExecute = false });
+            try
+            {
+                while (!File.Exists("/tmp/ble-host") || !File.Exists("/tmp/ble-dongle")) Thread.Sleep(50);
+                BlueTooth ble = new BlueTooth();
+                List<string> seen = new List<string>();
+                // Handlers that need no thread switch, as a console program's.
+                ble.DiscoveryChanged += (sender, name, address) => { lock (seen) seen.Add(name); };
+                ble.EventChanged += (sender, bleEvent, status) => { lock (seen) seen.Add(bleEvent.ToString()); };
+                ble.Port.PortName = "/tmp/ble-host";
+                ble.Port.Open();
+                SerialEvents.Watch(() => new object[] { ble });
+                using (SerialPort dongle = new SerialPort("/tmp/ble-dongle"))
+                {
+                    dongle.Open();
+                    byte[] found = Found("Gauge-1").Concat(Found("Gauge-2")).ToArray(), done = Event(0x0601, 0x02);
+                    dongle.Write(found, 0, found.Length);
+                    Thread.Sleep(300);
+                    dongle.Write(done, 0, 4);
+                    Thread.Sleep(300);
+                    dongle.Write(done, 4, done.Length - 4);
+                    Thread.Sleep(500);
+                }
+                ble.ColseDev();
+                lock (seen) Assert.Equal(new[] { "Gauge-1", "DeviceInformation", "Gauge-2", "DeviceInformation", "DeviceDiscoveryDone" }, seen);
+            }
+            finally { socat.Kill(); }
         }
 
         [Fact]

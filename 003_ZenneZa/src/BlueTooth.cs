@@ -13,6 +13,8 @@ namespace ZenneZa
     public class BlueTooth : IDisposable
     {
         private List<String> comList;
+        /// <summary>Bytes read from the dongle that do not yet make a whole event.</summary>
+        private List<Byte> received = new List<Byte>();
         private USBMonitor myusb = null;
         private SerialPort port;
         private Boolean isConnect = false;
@@ -151,14 +153,18 @@ namespace ZenneZa
         }
 
         /// <summary>
-        /// Runs on a SerialPort worker thread. Each read is handed to the parser as one frame, so a
-        /// frame split across two reads, or two frames in one read, is parsed as it arrived.
+        /// Runs on a SerialPort worker thread. Reads are joined and cut into events by their length
+        /// byte (byte 2, which counts the bytes after it), so an event split across two reads waits
+        /// for its rest, and each of several events in one read is parsed.
         /// </summary>
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e) {
             Int32 len = this.port.BytesToRead;
             Byte[] data = new Byte[len];
             port.Read(data, 0, len);
-            if(data.Length != 0) {
+            this.received.AddRange(data);
+            while(this.received.Count >= 3 && this.received.Count >= this.received[2] + 3) {
+                data = this.received.GetRange(0, this.received[2] + 3).ToArray();
+                this.received.RemoveRange(0, data.Length);
                 BlueToothBaseObjcs baseobj = new BlueToothBaseObjcs(data);
                 Byte[] ddd = baseobj.Data;
                 switch(baseobj.Event) {
@@ -170,7 +176,9 @@ namespace ZenneZa
                     case BlueCmdCode.DeviceInformation:
                         if(this.DiscoveryChanged != null) {
                             Object[] arrobj = { this, baseobj.DevName, baseobj.DevAddress };
-                            this.DelegateInvoke(this.DiscoveryChanged, arrobj);
+                            if(this.DelegateInvoke(this.DiscoveryChanged, arrobj) == false) {
+                                this.DiscoveryChanged(this, baseobj.DevName, baseobj.DevAddress);
+                            }
                         }
                         break;
                     case BlueCmdCode.HandleValueNotification:
@@ -226,12 +234,14 @@ namespace ZenneZa
 
                     default: break;
                 }
-                // Raised for every parsed frame, including ones already handled above; it is only
-                // queued when the handler's target needs a thread switch, and otherwise not
-                // raised.
+                // Raised for every parsed frame, including ones already handled above; it is
+                // queued when the handler's target needs a thread switch, and otherwise called
+                // directly on this thread.
                 if(this.EventChanged != null) {
                     Object[] arrobj = { this, baseobj.Event, baseobj.Status };
-                    this.DelegateInvoke(this.EventChanged, arrobj);
+                    if(this.DelegateInvoke(this.EventChanged, arrobj) == false) {
+                        this.EventChanged(this, baseobj.Event, baseobj.Status);
+                    }
                 }
             }
         }
@@ -290,6 +300,8 @@ namespace ZenneZa
 
                     }
                     try {
+                        // Part of an event left from an earlier link would be joined to the new ones.
+                        this.received.Clear();
                         port.Open();
                         this.initDev();
                     } catch(Exception ex) {

@@ -31,9 +31,10 @@ namespace ZenneZa
 
         /// <summary>
         /// The length byte counts the payload plus 4 bytes of header: a 3-byte payload gives "07".
+        /// The header is connection handle 0, then the write handle low byte first: 0x115 gives "15 01".
         /// </summary>
         public static Byte[] SendBytes(Byte[] bytes, UInt16 writeHandle) {
-            String msg = "01 92 FD " + (bytes.Length + 4).ToString("X2") + " 00 " + writeHandle.ToString("X4") + " 00" + Tools.ByteToHex(bytes);
+            String msg = "01 92 FD " + (bytes.Length + 4).ToString("X2") + " 00 00 " + (writeHandle & 0xFF).ToString("X2") + (writeHandle >> 8).ToString("X2") + Tools.ByteToHex(bytes);
             return hexTobyte(msg);
         }
 
