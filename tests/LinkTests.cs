@@ -122,6 +122,10 @@ namespace Tests
         [Fact]
         public void SilabserGivesPacketsAndFollowsHotPlug()
         {
+            // Opening before any port list is made opens nothing.
+            Silabser unlisted = new Silabser();
+            unlisted.OpenDev();
+            Assert.False(unlisted.IsConnect);
             Device.Run("plug 156 1");
             try
             {

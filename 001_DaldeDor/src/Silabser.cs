@@ -158,7 +158,7 @@ namespace DaldeDor
             PullOut,
         }
 
-        private List<string> comList;
+        private List<string> comList = new List<string>();
         #region
 
         /// <summary>
@@ -423,8 +423,8 @@ namespace DaldeDor
         //打开指定串口
         public void OpenDev(string ComName)
         {
-            // Nothing happens unless InitPort has produced at least one port. comList is null
-            // before InitPort, and then this check throws.
+            // Nothing happens unless InitPort has produced at least one port; before InitPort the
+            // list is empty.
             if (comList.Count > 0)
             {
                 if (!port.IsOpen)
@@ -441,11 +441,14 @@ namespace DaldeDor
                                 isfind = true;
                             }
                         }
-                        // If ComName is not in the list, PortName is left unchanged and the
-                        // previously set or default port is opened.
+                        // If ComName is not in the list, nothing is opened.
                         if (isfind)
                         {
                             port.PortName = ComName;
+                        }
+                        else
+                        {
+                            return;
                         }
                     }
                     catch (Exception ee)
@@ -611,10 +614,10 @@ namespace DaldeDor
                                     RegistryKey rk6 = rk5.OpenSubKey("Device Parameters");
                                     // Every instance key of a matching device is added, including
                                     // adapters that are not plugged in now. A null PortName is
-                                    // added as null. A missing "Device Parameters" key throws, is
-                                    // swallowed below, and ends the scan with whatever was
-                                    // collected so far.
-                                    comports.Add((string)rk6.GetValue("PortName"));
+                                    // added as null. An instance without a "Device Parameters" key
+                                    // is skipped.
+                                    if (rk6 != null)
+                                        comports.Add((string)rk6.GetValue("PortName"));
                                 }
                             }
                         }
