@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using _156Analysis;
 using DaldeDor;
 using DF_5000;
@@ -167,6 +168,11 @@ namespace Tests
             raise.DynamicInvoke(hid, new byte[] { 0xAA, 0x0B, 0x02, 0x00, 0x38, 0x22, 0x04, 0x2F, 0x44, 0x00, 0x00 });
             Assert.Equal(new[] { "30.0", "203", "1.21" }, sink.Readings.Select(r => r.dataStr));
             Assert.All(sink.Readings, r => Assert.Equal(4, r.datagroup));
+
+            // A 0xAA whose length can't be a frame's is dropped, and the frame after it is read.
+            byte[] noisy = { 0xAA, 0x00, 0xAA, 0x0B, 0x02, 0x00, 0x38, 0x58, 0x00, 0x01, 0x2D, 0x01, 0x88 };
+            Assert.True(Task.Run(() => raise.DynamicInvoke(hid, noisy)).Wait(5000));
+            Assert.Equal("30.1", sink.Readings.Last().dataStr);
         }
     }
 }

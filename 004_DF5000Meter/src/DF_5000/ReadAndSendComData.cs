@@ -319,8 +319,9 @@ namespace DF_5000
 
         /// <summary>
         /// A frame starts with 0xAA, and byte 1 is the whole frame length including those two
-        /// bytes. For example, AA 05 01 02 03 is one 5-byte frame. Bytes before a 0xAA are dropped,
-        /// and a partial frame waits in buffer for the next call.
+        /// bytes. For example, AA 09 02 00 38 58 FF 02 44 is one 9-byte frame. Bytes before a 0xAA,
+        /// and a 0xAA whose length is below 7 (byte 6 is decoded), are dropped, and a partial frame
+        /// waits in buffer for the next call.
         /// </summary>
         private void possData(byte[] buf)
         {
@@ -329,7 +330,7 @@ namespace DF_5000
             buffer.AddRange(buf);
             while (buffer.Count >= 2)//完整数据包最小为2个字节
             {
-                if (buffer[0] == startByte)//包头
+                if (buffer[0] == startByte && buffer[1] > 6)//包头
                 {
                     //这里是数据包不完全的情况，不急于处理，等待搜到完整数据包再处理
                     int packageLen = buffer[1];

@@ -113,9 +113,9 @@ namespace ZenneZa
             {
                 if (Data != null && Data.Length> 8)
                 {
-                    // Data is read as 4-byte records (handle, UUID) from offset 4. The last record
-                    // with UUID 0xFFF1 sets writeHandle.
-                    for (int i = 4; i < Data.Length; i += 4)
+                    // Data is read as whole 4-byte records (handle, UUID) from offset 4. The last
+                    // record with UUID 0xFFF1 sets writeHandle.
+                    for (int i = 4; i + 4 <= Data.Length; i += 4)
                     {
                         UInt16 handle = BitConverter.ToUInt16(Data, i);
                         int uuid = BitConverter.ToUInt16(Data, i + 2);
