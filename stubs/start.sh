@@ -7,4 +7,4 @@ if [ "${1:-none}" != none ]; then
   bash "$root/stubs/env.sh" bash "$root/stubs/device.sh" plug "$1" 0 || exit 1
   trap 'bash "$root/stubs/env.sh" bash "$root/stubs/device.sh" unplug 0' EXIT
 fi
-cd "$root/004_DF5000Meter/bin/Debug" && bash "$root/stubs/env.sh" mono "$root/stubs/SerialEvents/bin/Debug/SerialEvents.exe" DF_5000Meter.exe
+cd "$root/DF_5000Meter/bin/Debug" && bash "$root/stubs/env.sh" mono "$root/stubs/SerialEvents/bin/Debug/SerialEvents.exe" DF_5000Meter.exe
