@@ -41,25 +41,24 @@ namespace DaldeDor
                     int size = 255;
                     // 259 is the Win32 ERROR_NO_MORE_ITEMS code, which ends the enumeration. Any
                     // other nonzero error does not end the loop.
-                    int seLen = 259;
+                    int ERROR_NO_MORE_ITEMS = 259;
                     string valueName = "".PadRight(size, ' ');//"".PadRight(len, ' ');创建长度为len的半角空格字符串。
-                    int cchValueName = size, lpcbValueName = size;
+                    int cchValueName = size, lpcbData = size;
 
                     //声明值数据并预存255个半角空格
                     string lpData = "".PadRight(size, ' ');
                     //返回259表示没有更多数据可用
-                    while (RegEnumValue(hKey, i, ref valueName, ref cchValueName, 0, 0, ref lpData, ref lpcbValueName) != seLen)
+                    while (RegEnumValue(hKey, i, ref valueName, ref cchValueName, 0, 0, ref lpData, ref lpcbData) != ERROR_NO_MORE_ITEMS)
                     {
-                        // lpcbValueName is passed as the data-size argument, so after the call it
-                        // holds the byte length of the data, i.e. the port name such as "COM4".
-                        // The value name itself is not used.
-                        if (lpcbValueName > 0)
+                        // After the call lpcbData holds the byte length of the data, i.e. the port
+                        // name such as "COM4". The value name itself is not used.
+                        if (lpcbData > 0)
                         {
-                            //返回的lpcbValueName可能包含结尾的空字符
-                            if (lpData[lpcbValueName - 1] == (char)0) lpcbValueName--;
+                            //返回的lpcbData可能包含结尾的空字符
+                            if (lpData[lpcbData - 1] == (char)0) lpcbData--;
 
-                            //截取lpData中从开始到lpcbValueName-1字符的子字符串（不含lpData[lpcbValueName-1]）。类似“COM4"
-                            string strValueName = lpData.Substring(0, lpcbValueName);
+                            //截取lpData中从开始到lpcbData-1字符的子字符串（不含lpData[lpcbData-1]）。类似“COM4"
+                            string strValueName = lpData.Substring(0, lpcbData);
 
                             //使用正则表达式验证串口名格式
                             string searchPattern = @"COM[1-9][0-9]{0,2}";
@@ -77,7 +76,7 @@ namespace DaldeDor
                         valueName = "".PadRight(size, ' ');//"".PadRight(len, ' ');创建长度为len的半角空格字符串。
                         // lpData is not re-padded, so each call reuses whatever buffer the
                         // previous marshalling left in lpData.
-                        cchValueName = size; lpcbValueName = size;
+                        cchValueName = size; lpcbData = size;
                     }
                 }
             }
@@ -238,7 +237,7 @@ namespace DaldeDor
         /// USB检测类
         /// </summary>
         private USBMonitor myusb;
-        private Stream basestreeam;
+        private Stream baseStream;
         public Silabser()
         {
             port = new SerialPort();
@@ -324,9 +323,9 @@ namespace DaldeDor
         {
             // The base stream is kept from the last successful open. Until a port has been opened
             // once, the overload without a stream is used.
-            if (basestreeam != null)
+            if (baseStream != null)
             {
-                myusb.SafeDisconnect(port, basestreeam);
+                myusb.SafeDisconnect(port, baseStream);
             }
             else
             {
@@ -459,7 +458,7 @@ namespace DaldeDor
                         //打开串口
                         port.Open();
                         isConnect = true;
-                        basestreeam = port.BaseStream;
+                        baseStream = port.BaseStream;
                     }
                     catch (Exception ee)
                     {
@@ -492,7 +491,7 @@ namespace DaldeDor
                         //打开串口
                         port.Open();
                         isConnect = true;
-                        basestreeam = port.BaseStream;
+                        baseStream = port.BaseStream;
                     }
                     catch (Exception ee)
                     {
@@ -537,9 +536,9 @@ namespace DaldeDor
                 // DataReceived event. Listeners get a copy sized to the actual count, e.g. 7 bytes
                 // read gives a 7-byte array.
                 byte[] bt = new byte[1024];
-                int zero = port.Read(bt, 0, bt.Length);
-                byte[] sz = new byte[zero];
-                Array.Copy(bt, sz, zero);
+                int count = port.Read(bt, 0, bt.Length);
+                byte[] sz = new byte[count];
+                Array.Copy(bt, sz, count);
                 if (DataChanged != null)
                 {
                     DataChanged(sz);
