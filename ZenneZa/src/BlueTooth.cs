@@ -19,7 +19,7 @@ namespace ZenneZa
         private SerialPort port;
         private Boolean isConnect = false;
         private Boolean isDiscovery = false;
-        private String conncetAddress = null;
+        private String connectAddress = null;
         /// <summary>
         /// Set by DisConnectDev and cleared by ConnectDev; while set, a TerminateLink does not
         /// trigger the automatic reconnect.
@@ -166,7 +166,6 @@ namespace ZenneZa
                 data = this.received.GetRange(0, this.received[2] + 3).ToArray();
                 this.received.RemoveRange(0, data.Length);
                 BlueToothBaseObjcs baseobj = new BlueToothBaseObjcs(data);
-                Byte[] ddd = baseobj.Data;
                 switch(baseobj.Event) {
                     case BlueCmdCode.DeviceInitDone:
                         // A dongle init completion is followed by a disconnect command, which also
@@ -212,8 +211,8 @@ namespace ZenneZa
                         this.isConnect = false;
                         // Reconnects to the last address only when the disconnect was not
                         // requested through DisConnectDev.
-                        if(this.conncetAddress != null && this.conncetAddress != "" && !this.userdis) {
-                            this.ConnectDev(this.conncetAddress);
+                        if(this.connectAddress != null && this.connectAddress != "" && !this.userdis) {
+                            this.ConnectDev(this.connectAddress);
                         }
                         break;
                     case BlueCmdCode.FindInfoRsp:
@@ -276,7 +275,7 @@ namespace ZenneZa
 
         public void ConnectDev(String address) {
             this.userdis = false;
-            this.conncetAddress = address;
+            this.connectAddress = address;
             if(isDiscovery) {
                 this.DisDiscovery();
                 // Gives the dongle time to stop scanning before the connect command is sent.

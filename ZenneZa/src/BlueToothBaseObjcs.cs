@@ -45,22 +45,22 @@ namespace ZenneZa
                 Byte[] devAddressbytes = new Byte[6];
                 // The 6 address bytes come from offset 8 onward.
                 Array.Copy(bytes, 8, devAddressbytes, 0, devAddressbytes.Length);
-                int doWhat = 0;
+                int nameLenIndex = 0;
                 if(bytes[6] == 0x04) {
-                    doWhat = devAddressbytes.Length + 8 + 2;
+                    nameLenIndex = devAddressbytes.Length + 8 + 2;
                 } else {
                     if(bytes.Length > 23) {
-                        doWhat = 23;
+                        nameLenIndex = 23;
                     }
                 }
-                if(doWhat > 0 && doWhat < bytes.Length) {
-                    int nameLen = bytes[doWhat];
+                if(nameLenIndex > 0 && nameLenIndex < bytes.Length) {
+                    int nameLen = bytes[nameLenIndex];
                     if(nameLen > 1) {
-                        // The name copy starts at doWhat + 2 and is nameLen - 1 bytes long, so
-                        // this check guarantees it stays inside the frame.
-                        if(bytes.Length >= doWhat + 1 + nameLen) {
+                        // The name copy starts at nameLenIndex + 2 and is nameLen - 1 bytes long,
+                        // so this check guarantees it stays inside the frame.
+                        if(bytes.Length >= nameLenIndex + 1 + nameLen) {
                             Byte[] tBytes = new Byte[nameLen - 1];
-                            Array.Copy(bytes, doWhat + 2, tBytes, 0, tBytes.Length);
+                            Array.Copy(bytes, nameLenIndex + 2, tBytes, 0, tBytes.Length);
                             this.DevName = System.Text.Encoding.ASCII.GetString(tBytes);
                             Array.Reverse(devAddressbytes);
                             this.DevAddress = Tools.ByteToHex(devAddressbytes, ":");

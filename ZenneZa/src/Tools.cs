@@ -100,15 +100,15 @@ namespace ZenneZa
         /// 字节数组转换数据结构
         /// </summary>
         /// <param name="bytes"></param>
-        /// <param name="strcutType"></param>
+        /// <param name="structType"></param>
         /// <param name="startnum">第几个字节节点开始转换</param>
         /// <returns></returns>
-        public static object BytesToStruct(Byte[] bytes, Type strcutType, int startnum) {
-            int size = Marshal.SizeOf(strcutType);
+        public static object BytesToStruct(Byte[] bytes, Type structType, int startnum) {
+            int size = Marshal.SizeOf(structType);
             IntPtr buffer = Marshal.AllocHGlobal(size);
             try {
                 Marshal.Copy(bytes, startnum, buffer, size);
-                return Marshal.PtrToStructure(buffer, strcutType);
+                return Marshal.PtrToStructure(buffer, structType);
             } finally {
                 Marshal.FreeHGlobal(buffer);
             }

@@ -71,27 +71,27 @@ namespace ZenneZa
                 byte[] addressbytes = new byte[6];
                 // The 6-byte device address starts at offset 8.
                 Array.Copy(bytes, 8, addressbytes, 0, addressbytes.Length);
-                int datald = 0;
+                int nameLenIndex = 0;
 
                 if (bytes[6] == 4)
                 {
                     // The name's length byte is at offset 16 when byte 6 is 4, and at 23
                     // otherwise.
-                    datald = addressbytes.Length + 8 + 2;
+                    nameLenIndex = addressbytes.Length + 8 + 2;
                 }
                 else if (bytes.Length > 23)
                 {
-                    datald = 23;
+                    nameLenIndex = 23;
                 }
-                if (datald > 0)
+                if (nameLenIndex > 0)
                 {
-                    int name_lenth = bytes[datald];
-                    // The length byte counts a type byte plus the name. For example, datald 16 and
-                    // length 6 put the type at 17 and the name at 18..22, so 23 bytes are needed.
-                    if (bytes.Length >= datald + 1 + name_lenth)
+                    int nameLen = bytes[nameLenIndex];
+                    // The length byte counts a type byte plus the name. For example, nameLenIndex 16
+                    // and length 6 put the type at 17 and the name at 18..22, so 23 bytes are needed.
+                    if (bytes.Length >= nameLenIndex + 1 + nameLen)
                     {
-                        byte[] bytes2 = new byte[name_lenth - 1];
-                        Array.Copy(bytes, datald + 2, bytes2, 0, bytes2.Length);
+                        byte[] bytes2 = new byte[nameLen - 1];
+                        Array.Copy(bytes, nameLenIndex + 2, bytes2, 0, bytes2.Length);
                         DevName = System.Text.Encoding.ASCII.GetString(bytes2);
                         // The address is stored low byte first, so it is reversed to print high
                         // byte first. The last character of the hex text is dropped.
