@@ -28,7 +28,7 @@ namespace df5000Analyze
         #region 解析数据
         private List<MeterReading> analyzedata(ref string msg, byte[] bytes)
         {
-            List<MeterReading> list_boj = new List<MeterReading>();
+            List<MeterReading> readings = new List<MeterReading>();
             try
             {
                 // Byte 6 decides the kind of frame. Zero is a single reading, and 1..0x32 is a
@@ -37,8 +37,8 @@ namespace df5000Analyze
                 { 
                 //读模式
                 //AA 0C 01 00 00 13 A3 4F 57 4F DF A9
-                    MeterReading boj = dataarr(bytes);
-                    list_boj.Add(boj);
+                    MeterReading reading = dataarr(bytes);
+                    readings.Add(reading);
                 }
                 else if (bytes[6] > 0x00 && bytes[6] < 0x33)
                 {//硬件回复命令
@@ -59,29 +59,29 @@ namespace df5000Analyze
                         {
                             bytes1[bytes1.Length - 2] = bytes[i];
                             bytes1[bytes1.Length - 1] = bytes[i + 1];
-                            MeterReading boj = dataarr(bytes1);
-                            list_boj.Add(boj);
+                            MeterReading reading = dataarr(bytes1);
+                            readings.Add(reading);
                         }
                     }
                     else
                     {
-                        list_boj.Add(null);
+                        readings.Add(null);
                     }
                     msg = "read0";
                 }
                 else if (bytes[6] == 0xFF)
                 {//读模式下硬件回复的终止命令
-                    list_boj.Add(null);
+                    readings.Add(null);
                     msg = "read1";
                 }
                 else if (bytes[6] == 0xFE)
                 {//60/61 不存盘模式下硬件回复的终止命令
-                    list_boj.Add(null);
+                    readings.Add(null);
                     msg = "set1";
                 }
                 else if (bytes[6] == 0xFD)
                 {//60/100/200/400 变更储存间隔后硬件回复的命令
-                    list_boj.Add(null);
+                    readings.Add(null);
                     msg = "set0";
                 }
                 else if (bytes[6] == 0x7F)
@@ -97,23 +97,23 @@ namespace df5000Analyze
                             msg += bytes[i].ToString("X2") + " ";
                         }
                     }
-                    list_boj.Add(null);
+                    readings.Add(null);
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("读取错误：" + ex.Message);
-                list_boj.Add(null);
+                readings.Add(null);
                 msg = "err:" + ex.Message;
             }
 
-            return list_boj;
+            return readings;
         }
         //解析数据
         private MeterReading dataarr(byte[] bytes)
         {
-            MeterReading boj = new MeterReading();
-            boj.datagroup = bytes[6];
+            MeterReading reading = new MeterReading();
+            reading.datagroup = bytes[6];
 
             // Bytes 2..3 are read as one decimal number. Its first two digits give the year and
             // the rest give the batch. For example 0x1F41 = 8001 gives year "2080" and batch "01".
@@ -121,21 +121,21 @@ namespace df5000Analyze
             // With two digits or fewer, the year and batch stay unset.
             if (meterInfo.Length > 2)
             {
-                boj.meterYear = "20" + meterInfo.Substring(0, 2);
-                boj.meterBatch = meterInfo.Substring(2, meterInfo.Length - 2);
+                reading.meterYear = "20" + meterInfo.Substring(0, 2);
+                reading.meterBatch = meterInfo.Substring(2, meterInfo.Length - 2);
             }
 
-            boj.meterSerialNumber = (bytes[4] << 8 | bytes[5]).ToString();
-            boj.AddressNumber = bytes[2].ToString("X2") + " " + bytes[3].ToString("X2") + " " + bytes[4].ToString("X2") + " " + bytes[5].ToString("X2");
+            reading.meterSerialNumber = (bytes[4] << 8 | bytes[5]).ToString();
+            reading.AddressNumber = bytes[2].ToString("X2") + " " + bytes[3].ToString("X2") + " " + bytes[4].ToString("X2") + " " + bytes[5].ToString("X2");
             //最高位标记dataStatus 0为Iron  1为Non-Iron
             int dataStatus = bytes[7] & 0x80;
             if (dataStatus == 0)
             {
-                boj.MeasurementMode = datamode;
+                reading.MeasurementMode = datamode;
             }
             else
             {
-                boj.MeasurementMode = nodatamode;
+                reading.MeasurementMode = nodatamode;
                 // Clearing the mode flag changes the caller's array. The raw value then reads
                 // without the flag bit.
                 bytes[7] = (byte)(bytes[7] & 0x7F);
@@ -149,54 +149,54 @@ namespace df5000Analyze
                 data = data / 10;
                 if (data > 0)
                 {//ABS
-                    boj.dataStr = ( data - 0.05).ToString("F1");
+                    reading.dataStr = ( data - 0.05).ToString("F1");
                 }
                 else
                 {
-                    boj.dataStr = (data).ToString("F1");
+                    reading.dataStr = (data).ToString("F1");
                 }
-                boj.Unit = "um";
+                reading.Unit = "um";
             }
             else if (data < 10000)
             {
                 data = data / 10;
                 if (data > 0)
                 {//ABS
-                    boj.dataStr = (data - 0.5).ToString("F0");
+                    reading.dataStr = (data - 0.5).ToString("F0");
                 }
                 else
                 {
-                    boj.dataStr = (data).ToString("F0");
+                    reading.dataStr = (data).ToString("F0");
                 }
-                boj.Unit = "um";
+                reading.Unit = "um";
             }
             else if (data < 20000)
             {
                 data = data / 10000;
                 if (data > 0)
                 {//ABS
-                    boj.dataStr = (data - 0.005).ToString("f2");
+                    reading.dataStr = (data - 0.005).ToString("f2");
                 }
                 else
                 {
-                    boj.dataStr = (data).ToString("f2");
+                    reading.dataStr = (data).ToString("f2");
                 }
-                boj.Unit = "mm";
+                reading.Unit = "mm";
             }
             else
             {
                 data = data / 10000;
-                boj.dataStr = "----";
-                boj.Unit = "mm";
+                reading.dataStr = "----";
+                reading.Unit = "mm";
             }
 
-            boj.Measurement = data;
-            return boj;
+            reading.Measurement = data;
+            return reading;
         }
         #endregion
 
         //读命令byte
-        public static byte[] getDataloggerByte(string MeterAddress, int AddressType, int Groupstart, int Groutend)
+        public static byte[] getDataloggerByte(string MeterAddress, int AddressType, int Groupstart, int Groupend)
         {
             if (MeterAddress != null && MeterAddress != "")
             {
@@ -208,26 +208,26 @@ namespace df5000Analyze
                 {
                     Groupstart = 50;
                 }
-                if (Groutend < 1)
+                if (Groupend < 1)
                 {
-                    Groutend = 1;
+                    Groupend = 1;
                 }
-                else if (Groutend > 50)
+                else if (Groupend > 50)
                 {
-                    Groutend = 50;
+                    Groupend = 50;
                 }
                 // Both ends are clamped to 1..50 first. A start beyond the end is lowered to the
                 // end.
-                if (Groupstart > Groutend)
+                if (Groupstart > Groupend)
                 {
-                    Groupstart = Groutend;
+                    Groupstart = Groupend;
                 }
-                else if (Groutend < Groupstart)
+                else if (Groupend < Groupstart)
                 {
-                    Groutend = Groupstart;
+                    Groupend = Groupstart;
                 }
                 // Two one-byte group numbers follow the address.
-                return mess(getMeterAddress(MeterAddress, AddressType) + Groupstart.ToString("x2") + Groutend.ToString("x2"));
+                return mess(getMeterAddress(MeterAddress, AddressType) + Groupstart.ToString("x2") + Groupend.ToString("x2"));
             }
             else
             {
@@ -280,12 +280,10 @@ namespace df5000Analyze
         public static byte[] GetMeterAddress()
         {
             // The mode-switch command carries no address, only the 0x7F code.
-            string mstr = "7F";
-
-            return mess(mstr);
+            return mess("7F");
         }
 
-        private static string getMeterAddress(string meteraddress, int tpye)
+        private static string getMeterAddress(string meteraddress, int type)
         {
             if (meteraddress != "")
             {
@@ -293,7 +291,7 @@ namespace df5000Analyze
 
                 // Type 0 treats the address as hex and left-pads it to 8 digits. For example
                 // "1A2B" becomes "00001A2B".
-                if (tpye == 0)
+                if (type == 0)
                 {
                     if (meteraddress.Length < 8)//16位地址
                     {
