@@ -55,7 +55,7 @@ namespace DaldeDor
                         if (lpcbData > 0)
                         {
                             //返回的lpcbData可能包含结尾的空字符
-                            if (lpData[lpcbData - 1] == (char)0) lpcbData--;
+                            if (lpData[lpcbData - 1] == 0) lpcbData--;
 
                             //截取lpData中从开始到lpcbData-1字符的子字符串（不含lpData[lpcbData-1]）。类似“COM4"
                             string strValueName = lpData.Substring(0, lpcbData);

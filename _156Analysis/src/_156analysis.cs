@@ -55,7 +55,7 @@ namespace _156Analysis
                 // Bytes 1 to 4 must match this fixed header, which is also the first four bytes
                 // after the count. If they do not match, the whole buffer is dropped instead of
                 // searching for the next header.
-                if (buffer[1] == 0x00 && buffer[2] == 0x80 && buffer[3] == (byte)0xA2 && buffer[4] == 0x44)
+                if (buffer[1] == 0x00 && buffer[2] == 0x80 && buffer[3] == 0xA2 && buffer[4] == 0x44)
                 {
                     int n = buffer[0];
                     // n is the channel count from byte 0. A packet is the count byte, then two

@@ -151,8 +151,8 @@ namespace DF_5000
                     // Byte 5 carries the total report count in its high nibble and this report's
                     // number in its low nibble. For example, 0x32 gives xl=3 and xm=2 and keeps
                     // collecting, while 0x33 flushes.
-                    int xl = (byte)(databytes[5] >> 4);
-                    int xm = (byte)((byte)(databytes[5] << 4) >> 4);
+                    int xl = databytes[5] >> 4;
+                    int xm = (byte)(databytes[5] << 4) >> 4;
                     // The first report is kept whole. Later reports add only their payload, bytes
                     // 7 to Length-3, in front of the first report's last two bytes, so those two
                     // bytes stay at the end.
