@@ -14,7 +14,7 @@ namespace DF_5000Meter
         //最大值
         private Double maxnum;//最大值
         //最大值下标
-        private int maxnumindedx;
+        private int maxnumindex;
 
         //最小值
         private Double minnum;
@@ -23,7 +23,7 @@ namespace DF_5000Meter
         private int minnumindex;
 
         //均值
-        private Double dataaAvg;
+        private Double dataAvg;
 
         //总和
         private Double allSum;
@@ -74,10 +74,10 @@ namespace DF_5000Meter
             maxnum = -100000;
             // An index of -1 means no reading was counted; otherwise it is 1-based, so the first
             // element gives 1.
-            maxnumindedx = -1;
+            maxnumindex = -1;
             minnum = 100000;
             minnumindex = -1;
-            dataaAvg = 0;
+            dataAvg = 0;
             allSum = 0;
             allcount = 0;
             ironCount = 0;
@@ -117,7 +117,7 @@ namespace DF_5000Meter
                         maxnum = nowdata;
                         // Stored as i + 1 so the index is 1-based, for example the third element
                         // gives 3.
-                        maxnumindedx = i + 1;
+                        maxnumindex = i + 1;
                     }
                     if (nowdata < minnum)
                     {
@@ -160,15 +160,14 @@ namespace DF_5000Meter
 
             // Average of the readings summed, rounded to two decimals by text round-trip, e.g.
             // 1000 / 3 = 333.333… becomes 333.33; none summed gives NaN, which may not parse back.
-            dataaAvg = double.Parse((allSum / (ironCount + noironCount)).ToString("F2"));
+            dataAvg = double.Parse((allSum / (ironCount + noironCount)).ToString("F2"));
             // ironCount or noironCount of 0 gives 0/0 = NaN, and that result then goes back
             // through double.Parse.
             ironAvg = double.Parse((ironSum / ironCount).ToString("F2"));
             noironAvg = double.Parse(( noironSum / noironCount).ToString("F2"));
 
-            StatisticsObj allnum = new StatisticsObj(maxnum,  maxnumindedx,  minnum,  minnumindex,  dataaAvg,  allSum,
+            return new StatisticsObj(maxnum,  maxnumindex,  minnum,  minnumindex,  dataAvg,  allSum,
                  allcount,  ironCount,  ironmaxnum,  ironminnum,  ironSum,  ironAvg,  noironCount,  noironmaxnum,  noironminnum,  noironSum,  noironAvg);
-            return allnum;
         }
 
         /// <summary>
@@ -178,10 +177,10 @@ namespace DF_5000Meter
         public StatisticsObj inputarrdata(List<float> dtobj)
         {
             maxnum = -100000;
-            maxnumindedx = -1;
+            maxnumindex = -1;
             minnum = 100000;
             minnumindex = -1;
-            dataaAvg = 0;
+            dataAvg = 0;
             allSum = 0;
             allcount = 0;
             ironCount = 0;
@@ -205,7 +204,7 @@ namespace DF_5000Meter
                     if (data > maxnum)
                     {
                         maxnum = data;
-                        maxnumindedx = i + 1;
+                        maxnumindex = i + 1;
                     }
                     if (data< minnum)
                     {
@@ -215,12 +214,11 @@ namespace DF_5000Meter
             }
 
             // An empty list divides by zero here, as in the other overload.
-            dataaAvg = double.Parse((allSum / allcount).ToString("F2"));
+            dataAvg = double.Parse((allSum / allcount).ToString("F2"));
 
 
-            StatisticsObj allnum = new StatisticsObj(maxnum, maxnumindedx, minnum, minnumindex, dataaAvg, allSum,
+            return new StatisticsObj(maxnum, maxnumindex, minnum, minnumindex, dataAvg, allSum,
                  allcount, ironCount, ironmaxnum, ironminnum, ironSum, ironAvg, noironCount, noironmaxnum, noironminnum, noironSum, noironAvg);
-            return allnum;
         }
     }
 
@@ -234,7 +232,7 @@ namespace DF_5000Meter
         //最大值
         private Double maxnum;//最大值
         //最大值下标
-        private int maxnumindedx;
+        private int maxnumindex;
 
         //最小值
         private Double minnum;
@@ -243,7 +241,7 @@ namespace DF_5000Meter
         private int minnumindex;
 
         //均值
-        private Double dataaAvg;
+        private Double dataAvg;
 
         //总和
         private Double allSum;
@@ -287,13 +285,13 @@ namespace DF_5000Meter
 
         private Double noironAvg;
 
-        public StatisticsObj(double maxnum, int maxnumindedx, double minnum, int minnumindex, double dataaAvg, double allSum, int allcount, int ironCount, double ironmaxnum, double ironminnum, double ironSum, double ironAvg, int noironCount, double noironmaxnum, double noironminnum, double noironSum, double noironAvg)
+        public StatisticsObj(double maxnum, int maxnumindex, double minnum, int minnumindex, double dataAvg, double allSum, int allcount, int ironCount, double ironmaxnum, double ironminnum, double ironSum, double ironAvg, int noironCount, double noironmaxnum, double noironminnum, double noironSum, double noironAvg)
         {
             this.maxnum = maxnum;
-            this.maxnumindedx = maxnumindedx;
+            this.maxnumindex = maxnumindex;
             this.minnum = minnum;
             this.minnumindex = minnumindex;
-            this.dataaAvg = dataaAvg;
+            this.dataAvg = dataAvg;
             this.allSum = allSum;
             this.allcount = allcount;
             this.ironCount = ironCount;
@@ -312,12 +310,12 @@ namespace DF_5000Meter
         public Double AllMinNum { get { return minnum; } }
         public int AllCount { get { return allcount; } }
         public double AllSum { get { return allSum; } }
-        public double AllAvg { get { return dataaAvg; } }
+        public double AllAvg { get { return dataAvg; } }
 
         /// <summary>
         /// These indices are 1-based positions in the input list, or -1 if no reading counted.
         /// </summary>
-        public int AllMaxNumIndex { get { return maxnumindedx; } }
+        public int AllMaxNumIndex { get { return maxnumindex; } }
         public int AllMinNumIndex { get { return minnumindex; } }
 
         /// <summary>
