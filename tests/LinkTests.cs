@@ -38,7 +38,7 @@ namespace Tests
             {
                 ReadAndSendComData link = Link();
                 Assert.Equal(ReadAndSendComData.DevType.Serial, link.DeviceType);
-                link.comprontname = "/dev/ttyUSB3";
+                link.comPortName = "/dev/ttyUSB3";
                 link.commFlag = true;
                 Assert.True(link.commFlag);
                 job(link);

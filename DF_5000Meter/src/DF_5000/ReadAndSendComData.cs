@@ -33,9 +33,9 @@ namespace DF_5000
         private long received_count = 0;//接收计数
         private StringBuilder builder = new StringBuilder();
         private MyHidClass myhidclass;
-        private int intlength = 0;
-        public event ScrollChangedEventHandler DataChanged;
-        public delegate void ScrollChangedEventHandler(object sender, int datamode, string info);
+        private int idleTicks = 0;
+        public event DataChangedEventHandler DataChanged;
+        public delegate void DataChangedEventHandler(object sender, int datamode, string info);
         /// <summary>
         /// Fixed HID IDs. LoadHID connects only when a caller passes these same values.
         /// </summary>
@@ -80,7 +80,7 @@ namespace DF_5000
             comm.BaudRate = 115200;
             comm.DataBits = 8;
             comm.DataReceived += comm_DataReceived;
-            // Ticks once a second. timer_Elapsed counts the ticks in intlength, and any received
+            // Ticks once a second. timer_Elapsed counts the ticks in idleTicks, and any received
             // or sent data resets the count.
             timer = new System.Timers.Timer(1000);
             timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
@@ -143,7 +143,7 @@ namespace DF_5000
             try
             {
                 
-                intlength = 0;
+                idleTicks = 0;
                 // A value of 1..50 in byte 6 marks dump data, which arrives split over several HID
                 // reports.
                 if (databytes[6] > 0 && databytes[6] < 51)//读取转储数据
@@ -203,10 +203,10 @@ namespace DF_5000
         }
         void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            intlength++;
+            idleTicks++;
             // After more than 20 ticks (about 21 s) with no data, the timer stops and "err" is
             // reported with datamode -1.
-            if (intlength > 20)
+            if (idleTicks > 20)
             {
                 timer.Enabled = false;
                 readinvoke(null, -1, "err");//no data received!
@@ -280,7 +280,7 @@ namespace DF_5000
                 return comm.BaudRate;
             }
         }
-        public string comprontname
+        public string comPortName
         {
             get
             {
@@ -299,7 +299,7 @@ namespace DF_5000
             if (Closing) return;//如果正在关闭，忽略操作
             try
             {
-                intlength = 0;
+                idleTicks = 0;
                 nodataTime = 0;
                 Listening = true;//设置标记，说明已经开始处理数据
                 // Reads only what is buffered now. The rest of a frame comes in later events and
@@ -325,7 +325,7 @@ namespace DF_5000
         /// </summary>
         private void possData(byte[] buf)
         {
-            intlength = 0;
+            idleTicks = 0;
             bool isData = false;
             buffer.AddRange(buf);
             while (buffer.Count >= 2)//完整数据包最小为2个字节
@@ -443,10 +443,10 @@ namespace DF_5000
         /// </summary>
         public string sendmessage(byte[] buffer, bool datalog)
         {
-            string ss = ""; //returnmessage
+            string returnMessage = "";
             try
             {
-                intlength = 0;
+                idleTicks = 0;
                 if (Devtype == DevType.Serial)
                 {
                     // Clears stale driver bytes so an earlier reply is not read as part of this
@@ -476,10 +476,10 @@ namespace DF_5000
             }
             catch (Exception ex)
             {
-                ss = "Write time out,please try again";
+                returnMessage = "Write time out,please try again";
                 Console.WriteLine("发送错误：" + ex.Message);
             }
-            return ss;
+            return returnMessage;
         }
         public void setLanguage(string language)
         {
@@ -500,7 +500,7 @@ namespace DF_5000
                 {
                     if (!timer.Enabled)
                     {
-                        intlength = 0;
+                        idleTicks = 0;
                         timer.Enabled = true;
                     }
                     // The hex text uses two characters per byte, so "AA05" becomes {0xAA, 0x05}.

@@ -160,7 +160,7 @@ namespace DF_5000Meter
             }
             else
             {
-                comData.comprontname = portBox.Text;
+                comData.comPortName = portBox.Text;
                 comData.commFlag = true;
                 statusLabel.Text = comData.commFlag ? WinFormStrings.Connectflag2 : WinFormStrings.opencom + " " + portBox.Text;
             }
